@@ -63,11 +63,11 @@ namespace EVLALIN.Common.Captcha
                 parameters.Add(x.MakeInputParameter("@token", SqlDbType.VarChar, 50, token));
                 parameters.Add(x.MakeInputParameter("@maxExpiration", SqlDbType.DateTime, maxExpiration.ToUniversalTime().ToString()));
                 parameters.Add(x.MakeInputParameter("@sessionExpiration", SqlDbType.DateTime, sessionExpiration.ToUniversalTime().ToString()));
-                parameters.Add(x.MakeOutputParameter("@SP_MSG_TXT", SqlDbType.VarChar, 80));
+                parameters.Add(x.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80));
 
 
                 Hashtable outputTable = new Hashtable();
-                outputTable.Add(0, "@SP_MSG_TXT");
+                outputTable.Add(0, "SP_MSG_TXT");
                 DataSet data = x.GetDataSet(parameters, storedprocedure, outputTable);
                 CheckForErrors(data);
                
@@ -87,12 +87,12 @@ namespace EVLALIN.Common.Captcha
 
                 parameters.Add(x.MakeInputParameter("@token", SqlDbType.VarChar, 50, token));
                 parameters.Add(x.MakeOutputParameter("@isValid", SqlDbType.Bit));
-                parameters.Add(x.MakeOutputParameter("@SP_MSG_TXT", SqlDbType.VarChar, 80));
+                parameters.Add(x.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80));
 
 
                 Hashtable outputTable = new Hashtable();
                 outputTable.Add(0, "@isValid");
-                outputTable.Add(1, "@SP_MSG_TXT");
+                outputTable.Add(1, "SP_MSG_TXT");
                 DataSet data = x.GetDataSet(parameters, storedprocedure, outputTable);
                 CheckForErrors(data);
                 if (data.Tables.Contains("SP_OUT_PARAMETERS") && data.Tables["SP_OUT_PARAMETERS"].Rows.Count > 0)

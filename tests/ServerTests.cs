@@ -20,5 +20,46 @@ namespace EVLALIN.Common.Captcha
             Assert.False(new GoogleCaptcha("wrong-key", StandIns.SiteverifyUrl).Validate(StandIns.Solve()));
             Assert.False(new GoogleCaptcha(StandIns.Secret, StandIns.SiteverifyUrl).Validate("never-issued"));
         }
+        [Fact]
+        public void TokenCaptchaValidatesARegisteredTokenOnly()
+        {
+            var captcha = new TokenCaptcha(StandIns.ConnectionString);
+            string token = captcha.CreateCaptchaToken();
+            captcha.RegisterCaptchaToken(token);
+            Assert.True(captcha.Validate(token));
+            Assert.False(captcha.Validate(captcha.CreateCaptchaToken()));
+        }
+
+        [Fact]
+        public void TokenCaptchaRejectsATokenPastItsSession()
+        {
+            var captcha = new TokenCaptcha(StandIns.ConnectionString);
+            string token = captcha.CreateCaptchaToken();
+            captcha.RegisterCaptchaToken(token, DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddMinutes(-1));
+            Assert.False(captcha.Validate(token));
+        }
+
+        [Fact]
+        public void RegisteringATokenTwiceRaisesTheDatabaseMessage()
+        {
+            var captcha = new TokenCaptcha(StandIns.ConnectionString);
+            string token = captcha.CreateCaptchaToken();
+            captcha.RegisterCaptchaToken(token);
+            Exception error = Assert.Throws<Exception>(() => captcha.RegisterCaptchaToken(token));
+            Assert.Equal("Database Error - SP_MSG_TXT: Token already registered.; ", error.Message);
+        }
+
+        [Fact]
+        public void GoogleCaptchaHandsOutATokenThatTokenCaptchaValidates()
+        {
+            var captcha = new GoogleCaptcha(StandIns.Secret, StandIns.SiteverifyUrl, StandIns.ConnectionString, "dbo");
+            string newToken;
+            Assert.True(captcha.Validate(StandIns.Solve(), out newToken));
+            Assert.Equal(50, newToken.Length);
+            Assert.True(new TokenCaptcha(StandIns.ConnectionString).Validate(newToken));
+
+            Assert.False(captcha.Validate("never-issued", out newToken));
+            Assert.Equal("", newToken);
+        }
     }
 }

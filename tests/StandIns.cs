@@ -11,15 +11,18 @@ namespace EVLALIN.Common.Captcha
     {
         public const string Secret = "test-secret";
         public static readonly string SiteverifyUrl;
+        public static readonly string ConnectionString;
         private static readonly string solveUrl;
 
         static StandIns()
         {
             int recaptchaPort = FreePort();
+            int sqlPort = FreePort();
             new RecaptchaStub(recaptchaPort, Secret).Start();
-
+            new SqlServerStub(sqlPort).Start();
             SiteverifyUrl = string.Format("http://127.0.0.1:{0}/recaptcha/api/siteverify", recaptchaPort);
             solveUrl = string.Format("http://127.0.0.1:{0}/recaptcha/api/solve", recaptchaPort);
+            ConnectionString = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=Captcha;User ID=captcha;Password=captcha;Encrypt=False", sqlPort);
         }
 
         /// <summary>
