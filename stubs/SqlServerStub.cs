@@ -28,7 +28,6 @@ namespace EVLALIN.Common.Captcha
             public string Name;
             public bool Output;
             public byte[] TypeInfo;
-            public object Value;
         }
 
         private static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
@@ -165,6 +164,7 @@ namespace EVLALIN.Common.Captcha
             while (p < m.Length)
             {
                 var parameter = new Parameter { Name = Encoding.Unicode.GetString(m, p + 1, m[p] * 2) };
+                values[parameter.Name] = null;
                 p += 1 + m[p] * 2;
                 parameter.Output = (m[p++] & 0x01) != 0;
                 byte type = m[p];
@@ -177,7 +177,7 @@ namespace EVLALIN.Common.Captcha
                     p += 2;
                     if (length != 0xFFFF)
                     {
-                        parameter.Value = Encoding.Latin1.GetString(m, p, length);
+                        values[parameter.Name] = Encoding.Latin1.GetString(m, p, length);
                         p += length;
                     }
                 }
@@ -186,11 +186,11 @@ namespace EVLALIN.Common.Captcha
                     int length = m[p++];
                     if (length == 8)
                     {
-                        parameter.Value = BaseDate.AddDays(BitConverter.ToInt32(m, p)).AddTicks(BitConverter.ToUInt32(m, p + 4) * 100000L / 3);
+                        values[parameter.Name] = BaseDate.AddDays(BitConverter.ToInt32(m, p)).AddTicks(BitConverter.ToUInt32(m, p + 4) * 100000L / 3);
                     }
                     else if (length == 1)
                     {
-                        parameter.Value = m[p] != 0;
+                        values[parameter.Name] = m[p] != 0;
                     }
                     p += length;
                 }
@@ -199,7 +199,6 @@ namespace EVLALIN.Common.Captcha
                     throw new NotSupportedException("parameter type " + type);
                 }
                 parameters.Add(parameter);
-                values[parameter.Name] = parameter.Value;
             }
 
             string name = procedure.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase) ? procedure.Substring(4) : procedure;
