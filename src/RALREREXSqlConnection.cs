@@ -317,9 +317,15 @@ namespace EVLALIN.Common.Captcha
             {
                 data.Locale = Culture;
                 Open();
-                System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
-                data.Load(reader, LoadOption.PreserveChanges, new string[] { "SP_QUERY_RESULTS" });
-                Close();
+                try
+                {
+                    System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
+                    data.Load(reader, LoadOption.PreserveChanges, new string[] { "SP_QUERY_RESULTS" });
+                }
+                finally
+                {
+                    Close();
+                }
                 return data;
             }
         }
@@ -399,6 +405,10 @@ namespace EVLALIN.Common.Captcha
                 catch (Exception)
                 {
                     throw;
+                }
+                finally
+                {
+                    this.Close();
                 }
                 return data;
             }

@@ -1,4 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using Xunit;
 
 namespace EVLALIN.Common.Captcha
@@ -60,6 +64,24 @@ namespace EVLALIN.Common.Captcha
 
             Assert.False(captcha.Validate("never-issued", out newToken));
             Assert.Equal("", newToken);
+        }
+   
+        [Fact]
+        public void GetDataSetClosesTheConnectionForTheNextCallOnTheSameInstance()
+        {
+            using (var connection = new RALREREXSqlConnection("dbo", StandIns.ConnectionString))
+            {
+                Func<List<SqlParameter>> validateParameters = () => new List<SqlParameter>
+                {
+                    connection.MakeInputParameter("@token", SqlDbType.VarChar, 50, "never-registered"),
+                    connection.MakeOutputParameter("@isValid", SqlDbType.Bit)
+                };
+                Assert.ThrowsAny<System.Data.Common.DbException>(() => connection.GetDataSet(new List<SqlParameter>(), "NoSuchProcedure", new Hashtable()));
+                Assert.ThrowsAny<System.Data.Common.DbException>(() => connection.GetDataSet(connection.MakeCommand(new List<SqlParameter>(), "NoSuchProcedure")));
+                connection.GetDataSet(validateParameters(), "ValidateCaptchaToken", new Hashtable());
+                DataSet data = connection.GetDataSet(validateParameters(), "ValidateCaptchaToken", new Hashtable { { 0, "@isValid" } });
+                Assert.Equal("False", data.Tables["SP_OUT_PARAMETERS"].Rows[0]["@isValid"]);
+            }
         }
     }
 }
