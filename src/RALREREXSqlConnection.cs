@@ -415,7 +415,7 @@ namespace EVLALIN.Common.Captcha
         }
 
         /// <summary>
-        /// Add a table row to an exisitng dataset
+        /// Add a parameter's value to the first table row of an exisitng dataset
         /// </summary>
         /// <param name="myData">dataset to be added to</param>
         /// <param name="parameters">command parameters to use in preparing the SqlCommand</param>
@@ -427,10 +427,16 @@ namespace EVLALIN.Common.Captcha
             if (parameters == null) { throw new ArgumentNullException("parameters"); }
             if (index < 1 || (index > parameters.Count - 1)) { throw new ArgumentOutOfRangeException("index"); }
             this.CheckDisposed();
-            myData.Tables.Add();
+            if (!myData.Tables.Contains("SP_QUERY_RESULTS"))
+            {
+                myData.Tables.Add("SP_QUERY_RESULTS");
+            }
             myData.Tables["SP_QUERY_RESULTS"].Columns.Add(parameters[index - 1].ParameterName);
-            myData.Tables["SP_QUERY_RESULTS"].Rows.Add(new Object[] { parameters[index - 1].Value });
-            myData.Tables["SP_QUERY_RESULTS"].Rows[0].ItemArray = new Object[] { parameters[index - 1].Value };
+            if (myData.Tables["SP_QUERY_RESULTS"].Rows.Count == 0)
+            {
+                myData.Tables["SP_QUERY_RESULTS"].Rows.Add(new Object[] {});
+            }
+            myData.Tables["SP_QUERY_RESULTS"].Rows[0][parameters[index - 1].ParameterName] = parameters[index - 1].Value;
             return myData;
         }
 

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics.Tracing;
 using System.Linq;
 using Xunit;
@@ -58,6 +60,25 @@ namespace EVLALIN.Common.Captcha
             var captcha = new GoogleCaptcha("key", "http://127.0.0.1:1/never-called");
             Assert.False(captcha.Validate(""));
             Assert.False(captcha.Validate("   "));
+        }
+   
+        [Fact]
+        public void AddToDataSetPutsTheValueInItsOwnColumnOfTheQueryResults()
+        {
+            using (var connection = new RALREREXSqlConnection("Data Source=127.0.0.1"))
+            {
+                var parameters = new List<SqlParameter> { connection.MakeInputParameter("@token", SqlDbType.VarChar, 50, "abc"), connection.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80) };
+                var data = new DataSet();
+                DataTable results = data.Tables.Add("SP_QUERY_RESULTS");
+                results.Columns.Add("name");
+                results.Rows.Add("first");
+                Assert.Same(data, connection.AddToDataSet(data, parameters, 1));
+                Assert.Single(data.Tables);
+                Assert.Equal(new object[] { "first", "abc" }, results.Rows[0].ItemArray);
+
+                DataSet empty = connection.AddToDataSet(new DataSet(), parameters, 1);
+                Assert.Equal(new object[] { "abc" }, empty.Tables["SP_QUERY_RESULTS"].Rows[0].ItemArray);
+            }
         }
     }
 }
