@@ -61,7 +61,7 @@ namespace EVLALIN.Common.Captcha
             Assert.False(captcha.Validate(""));
             Assert.False(captcha.Validate("   "));
         }
-   
+
         [Fact]
         public void AddToDataSetPutsTheValueInItsOwnColumnOfTheQueryResults()
         {

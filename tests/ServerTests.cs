@@ -65,7 +65,7 @@ namespace EVLALIN.Common.Captcha
             Assert.False(captcha.Validate("never-issued", out newToken));
             Assert.Equal("", newToken);
         }
-   
+
         [Fact]
         public void GetDataSetClosesTheConnectionForTheNextCallOnTheSameInstance()
         {
