@@ -50,9 +50,9 @@ namespace EVLALIN.Common.Captcha
             }
             catch (Exception ex)
             {
-                GoogleResponse x = new GoogleResponse();
-                x.error_codes = new string[] { string.Format("Invalid Json: {0}", ex.Message) };
-                return x;
+                GoogleResponse response = new GoogleResponse();
+                response.error_codes = new string[] { string.Format("Invalid Json: {0}", ex.Message) };
+                return response;
             }
         }
     }

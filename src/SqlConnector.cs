@@ -56,19 +56,19 @@ namespace EVLALIN.Common.Captcha
         public void RegisterToken(string token, DateTime maxExpiration, DateTime sessionExpiration)
         {
             string storedprocedure = "InsertCaptchaToken";
-            using (RALREREXSqlConnection x = new RALREREXSqlConnection(this.owner, this.connectionString))
+            using (RALREREXSqlConnection connection = new RALREREXSqlConnection(this.owner, this.connectionString))
             {
                 List<SqlParameter> parameters = new List<SqlParameter>();
 
-                parameters.Add(x.MakeInputParameter("@token", SqlDbType.VarChar, 50, token));
-                parameters.Add(x.MakeInputParameter("@maxExpiration", SqlDbType.DateTime, maxExpiration.ToUniversalTime().ToString()));
-                parameters.Add(x.MakeInputParameter("@sessionExpiration", SqlDbType.DateTime, sessionExpiration.ToUniversalTime().ToString()));
-                parameters.Add(x.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80));
+                parameters.Add(connection.MakeInputParameter("@token", SqlDbType.VarChar, 50, token));
+                parameters.Add(connection.MakeInputParameter("@maxExpiration", SqlDbType.DateTime, maxExpiration.ToUniversalTime().ToString()));
+                parameters.Add(connection.MakeInputParameter("@sessionExpiration", SqlDbType.DateTime, sessionExpiration.ToUniversalTime().ToString()));
+                parameters.Add(connection.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80));
 
 
                 Hashtable outputTable = new Hashtable();
                 outputTable.Add(0, "SP_MSG_TXT");
-                DataSet data = x.GetDataSet(parameters, storedprocedure, outputTable);
+                DataSet data = connection.GetDataSet(parameters, storedprocedure, outputTable);
                 CheckForErrors(data);
                
             }
@@ -81,19 +81,19 @@ namespace EVLALIN.Common.Captcha
         public bool ValidateToken(string token)
         {
             string storedprocedure = "ValidateCaptchaToken";
-            using (RALREREXSqlConnection x = new RALREREXSqlConnection(this.owner, this.connectionString))
+            using (RALREREXSqlConnection connection = new RALREREXSqlConnection(this.owner, this.connectionString))
             {
                 List<SqlParameter> parameters = new List<SqlParameter>();
 
-                parameters.Add(x.MakeInputParameter("@token", SqlDbType.VarChar, 50, token));
-                parameters.Add(x.MakeOutputParameter("@isValid", SqlDbType.Bit));
-                parameters.Add(x.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80));
+                parameters.Add(connection.MakeInputParameter("@token", SqlDbType.VarChar, 50, token));
+                parameters.Add(connection.MakeOutputParameter("@isValid", SqlDbType.Bit));
+                parameters.Add(connection.MakeOutputParameter("SP_MSG_TXT", SqlDbType.VarChar, 80));
 
 
                 Hashtable outputTable = new Hashtable();
                 outputTable.Add(0, "@isValid");
                 outputTable.Add(1, "SP_MSG_TXT");
-                DataSet data = x.GetDataSet(parameters, storedprocedure, outputTable);
+                DataSet data = connection.GetDataSet(parameters, storedprocedure, outputTable);
                 CheckForErrors(data);
                 if (data.Tables.Contains("SP_OUT_PARAMETERS") && data.Tables["SP_OUT_PARAMETERS"].Rows.Count > 0)
                 {
