@@ -168,9 +168,8 @@ namespace EVLALIN.Common.Captcha
             if (isValid)
             {
                 TokenCaptcha tc = new TokenCaptcha(connString, dbOwner);
-                string token = tc.CreateCaptchaToken();
-                tc.RegisterCaptchaToken(token);
-                newtoken = token;
+                newtoken = tc.CreateCaptchaToken();
+                tc.RegisterCaptchaToken(newtoken);
             }
             return newtoken;
         }

@@ -124,7 +124,7 @@ namespace EVLALIN.Common.Captcha
             }
             catch (Exception ex)
             {
-                System.Diagnostics.EventLog.WriteEntry("Object Dispose Exception", ex.Message.ToString() + "  " + ex.StackTrace.ToString(), System.Diagnostics.EventLogEntryType.Warning);
+                System.Diagnostics.EventLog.WriteEntry("Object Dispose Exception", ex.Message + "  " + ex.StackTrace, System.Diagnostics.EventLogEntryType.Warning);
                 throw;
             }
         }
@@ -458,9 +458,8 @@ namespace EVLALIN.Common.Captcha
         /// <returns>True if string is "Y", otherwise false.</returns>
         public static bool StringToBoolean(string value)
         {
-            CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
             if (value == null) { throw new ArgumentNullException("value"); }
-            return value.Trim().ToUpper(culture) == "Y";
+            return value.Trim().ToUpper(CultureInfo.CurrentCulture) == "Y";
          }
 
         /// <summary>
